@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
+using System.Text;
 using Xunit;
 
 public class LauncherTests
@@ -21,5 +24,25 @@ public class LauncherTests
         refused(@"C:\a\.\b", "Ambiguous path");
         refused(@"C:\dir.", "Ambiguous path");
         refused(@"C:\dir ", "Ambiguous path");
+    }
+
+    [Fact]
+    public void ModuleExportsStartAiconFactoryWithMandatoryRoot()
+    {
+        // Imports the built module as the launcher does, into PowerShell 7 from the local tool manifest.
+        string module = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App", "AiconFactory.psm1");
+        string script = "Import-Module -Name '" + module + "' -Force -ErrorAction Stop; (Get-Command Start-AiconFactory).Parameters['Root'].Attributes.Mandatory";
+        ProcessStartInfo start = new ProcessStartInfo("dotnet", "pwsh -NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+        };
+        using (Process pwsh = Process.Start(start))
+        {
+            string output = pwsh.StandardOutput.ReadToEnd();
+            pwsh.WaitForExit();
+            Assert.Equal("True", output.Trim());
+        }
     }
 }
