@@ -101,7 +101,7 @@ internal static class IconFactoryLauncher
             catch { recorded = false; }
             string message = "アプリを起動できませんでした。配置先と必要なファイルを確認してください。";
             message += recorded ? "\n詳しい記録はアプリのLogsフォルダに保存しました。" : "\n詳しい記録も保存できませんでした。保存先の空き容量や権限を確認してください。";
-            MessageBox.Show(message, "あいこんふぁくとりー", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(message, "あいこんふぁくとりー", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
     }
